@@ -1,0 +1,831 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Threading;
+
+namespace RENRITIA.Library.Collections.Threaded
+{
+    /// <summary>
+    /// Thread safe implementation of a generic list.
+    /// </summary>
+    /// <typeparam name="T">The type we want to track.</typeparam>
+    public class TList<T> : ICollection<T>
+    {
+        /// <summary>
+        /// Reader Writer Log for the underlying list.
+        /// </summary>
+        private readonly ReaderWriterLockSlim _LockList = new ReaderWriterLockSlim();
+
+        /// <summary>
+        /// Underlying list.
+        /// </summary>
+        private readonly List<T> _MtList;
+
+        /// <summary>
+        ///     Private variable to know if this object has been disposed.
+        /// </summary>
+        private int _MDisposed;
+
+        /// <summary>
+        /// Default constructor.
+        /// </summary>
+        public TList()
+        {
+            _MtList = new List<T>();
+        }
+
+        /// <summary>
+        /// Constructor with capacity.
+        /// </summary>
+        /// <param name="capacity">The capacity.</param>
+        public TList(int capacity)
+        {
+            _MtList = new List<T>(capacity);
+        }
+
+        /// <summary>
+        /// Constructor using the contents of the passed collection.
+        /// </summary>
+        /// <param name="collection">The source collection.</param>
+        public TList(IEnumerable<T> collection)
+        {
+            _MtList = new List<T>(collection);
+        }
+
+        /// <summary>
+        /// Collection enumerator.
+        /// </summary>
+        /// <returns>An IEnumerator.</returns>
+        public IEnumerator GetEnumerator()
+        {
+            _LockList.EnterReadLock();
+            List<T> list;
+            try
+            {
+                list = new List<T>(_MtList);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+
+            foreach (T item in list)
+            {
+                yield return item;
+            }
+            
+        }
+        IEnumerator<T> IEnumerable<T>.GetEnumerator()
+        {
+            _LockList.EnterReadLock();
+            List<T> list;
+            try
+            {
+                list = new List<T>(_MtList);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+
+            foreach (T item in list)
+            {
+                yield return item;
+            }
+
+        }
+
+
+        /// <summary>
+        /// <para>Handle Disposal properly without locking anything.</para>
+        ///
+        /// <para>dispose the instance.</para>
+        /// </summary>
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// <para>Handle Disposal properly without locking anything.</para>
+        ///
+        /// <p>if disposing is false dispose is being called from the finalizer</p>
+        ///
+        /// <p>Careful not to lock anything here as this method is called from the
+        /// finalizer = You will cause super fun and hard to find problems.</p>
+        /// </summary>
+        /// <param name="disposing">true if we are being called from dispose.</param>
+        private void Dispose(bool disposing)
+        {
+            // check to see if another thread is running this request
+            if (Disposed)
+            { // yes just exit quick!
+                return;
+            }
+            // No so dispose
+            Disposed = true;
+        }
+
+        /// <summary>
+        ///     Finalizer.
+        /// </summary>
+        ~TList()
+        {
+            Dispose(false);
+        }
+
+        /// <summary>
+        /// Get or set the disposed flag in a semi-thread safe mode.
+        /// </summary>
+        private bool Disposed
+        {
+            get
+            {
+                return Thread.VolatileRead(ref _MDisposed) == 1;
+            }
+            set
+            {
+                Thread.VolatileWrite(ref _MDisposed, (value) ? 1 : 0);
+            }
+        }
+
+        #region -- IList<T> Wapper --------------------------------------------
+
+        /// <inheritdoc cref="List{T}" />
+        public void Add(T item)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.Add(item);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void AddRange(IEnumerable<T> collection)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.AddRange(collection);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public bool AddIfNotExist(T item)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                if (_MtList.Contains(item))
+                {
+                    return false;
+                }
+                _MtList.Add(item);
+                return true;
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public ReadOnlyCollection<T> AsReadOnly()
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.AsReadOnly();
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int BinarySearch(T item)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.BinarySearch(item);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int BinarySearch(T item, IComparer<T> comparer)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.BinarySearch(item, comparer);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int BinarySearch(int index, int count, T item, IComparer<T> comparer)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.BinarySearch(index, count, item, comparer);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int Capacity
+        {
+            get
+            {
+                _LockList.EnterReadLock();
+                try
+                {
+                    return _MtList.Capacity;
+                }
+                finally
+                {
+                    _LockList.ExitReadLock();
+                }
+            }
+            set
+            {
+                _LockList.EnterWriteLock();
+                try
+                {
+                    _MtList.Capacity = value;
+                }
+                finally
+                {
+                    _LockList.ExitWriteLock();
+                }
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void Clear()
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.Clear();
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public bool Contains(T item)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.Contains(item);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public List<TOutput> ConvertAll<TOutput>(Converter<T, TOutput> converter)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.ConvertAll(converter);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void CopyTo(T[] array, int arrayIndex)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                _MtList.CopyTo(array, arrayIndex);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int Count
+        {
+            get
+            {
+                _LockList.EnterReadLock();
+                try
+                {
+                    return _MtList.Count;
+                }
+                finally
+                {
+                    _LockList.ExitReadLock();
+                }
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public bool Exists(Predicate<T> match)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.Exists(match);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public T Find(Predicate<T> match)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.Find(match);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public List<T> FindAll(Predicate<T> match)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.FindAll(match);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int FindIndex(Predicate<T> match)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.FindIndex(match);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int FindIndex(int startIndex, Predicate<T> match)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.FindIndex(startIndex, match);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int FindIndex(int startIndex, int count, Predicate<T> match)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.FindIndex(startIndex, count, match);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public T FindLast(Predicate<T> match)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.FindLast(match);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int FindLastIndex(Predicate<T> match)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.FindLastIndex(match);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int FindLastIndex(int startIndex, Predicate<T> match)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.FindLastIndex(startIndex, match);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int FindLastIndex(int startIndex, int count, Predicate<T> match)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.FindLastIndex(startIndex, count, match);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void ForEach(Action<T> action)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.ForEach(action);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public List<T> GetRange(int index, int count)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.GetRange(index, count);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int IndexOf(T item)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.IndexOf(item);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int IndexOf(T item, int index)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.IndexOf(item, index);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int IndexOf(T item, int index, int count)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.IndexOf(item, index, count);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void Insert(int index, T item)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.Insert(index, item);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void InsertRange(int index, IEnumerable<T> range)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.InsertRange(index, range);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public bool IsReadOnly
+        {
+            get { return false; }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int LastIndexOf(T item)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.LastIndexOf(item);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int LastIndexOf(T item, int index)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.LastIndexOf(item, index);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int LastIndexOf(T item, int index, int count)
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.LastIndexOf(item, index, count);
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public bool Remove(T item)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                return _MtList.Remove(item);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public int RemoveAll(Predicate<T> match)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                return _MtList.RemoveAll(match);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void RemoveAt(int index)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.RemoveAt(index);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void RemoveRange(int index, int count)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.RemoveRange(index, count);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void Reverse()
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.Reverse();
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void Reverse(int index, int count)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.Reverse(index, count);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void Sort()
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.Sort();
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void Sort(Comparison<T> comparison)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.Sort(comparison);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void Sort(IComparer<T> comparer)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.Sort(comparer);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void Sort(int index, int count, IComparer<T> comparer)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.Sort(index, count, comparer);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public T[] ToArray()
+        {
+            _LockList.EnterReadLock();
+            try
+            {
+                return _MtList.ToArray();
+            }
+            finally
+            {
+                _LockList.ExitReadLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public void TrimExcess()
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                _MtList.TrimExcess();
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        /// <inheritdoc cref="List{T}" />
+        public bool TrueForAll(Predicate<T> match)
+        {
+            _LockList.EnterWriteLock();
+            try
+            {
+                return _MtList.TrueForAll(match);
+            }
+            finally
+            {
+                _LockList.ExitWriteLock();
+            }
+        }
+
+        #endregion -------------------------------------------------------------|
+    }
+}

@@ -1,0 +1,7 @@
+namespace RENRITIA.Library.Domain.Interfaces
+{
+    public interface IAuthorize
+    {
+        bool ValidateUser(string username, string password);
+    }
+}

@@ -1,0 +1,8 @@
+namespace RENRITIA.Library.Domain
+{
+    public enum ScriptLanguageEnum
+    {
+        CSharp,
+        VB
+    }
+}

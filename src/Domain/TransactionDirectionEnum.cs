@@ -1,0 +1,9 @@
+namespace RENRITIA.Library.Domain
+{
+
+    public enum TransactionDirectionEnum
+    {
+        Receive,
+        Send
+    }
+}
