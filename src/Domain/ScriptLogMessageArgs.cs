@@ -34,4 +34,19 @@ namespace RENRITIA.Library
     }
 
     public delegate void LogMessageHandler(object sender, ScriptLogMessageArgs e);
+
+    /// <summary>
+    /// A script's log entry as it is raised by the script and kept for the Logs operation.
+    /// </summary>
+    public class ScriptLogMessageArgs : Domain.ScriptLogMessage
+    {
+        public ScriptLogMessageArgs(string category, string logLevel, object message)
+        {
+            Domain.ScriptLogSeverityEnum level;
+            LogLevel = Enum.TryParse(logLevel, true, out level) ? level : Domain.ScriptLogSeverityEnum.Info;
+            Category = category;
+            Timestamp = DateTime.UtcNow;
+            LogMessage = message;
+        }
+    }
 }

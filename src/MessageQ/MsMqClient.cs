@@ -6,7 +6,6 @@ using BitFactory.Logging;
 using RENRITIA.Library.Domain;
 using RENRITIA.Library.Domain.Interfaces;
 using RENRITIA.Library.Collections.Threaded;
-using SolteMexAFX.Configurations;
 using Newtonsoft.Json;
 namespace RENRITIA.Library.MessageQ
 {

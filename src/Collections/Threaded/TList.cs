@@ -57,7 +57,7 @@ namespace RENRITIA.Library.Collections.Threaded
         /// Collection enumerator.
         /// </summary>
         /// <returns>An IEnumerator.</returns>
-        public IEnumerator GetEnumerator()
+        public IEnumerator<T> GetEnumerator()
         {
             _LockList.EnterReadLock();
             List<T> list;
@@ -76,7 +76,7 @@ namespace RENRITIA.Library.Collections.Threaded
             }
             
         }
-        IEnumerator<T> IEnumerable<T>.GetEnumerator()
+        IEnumerator IEnumerable.GetEnumerator()
         {
             _LockList.EnterReadLock();
             List<T> list;

@@ -1002,7 +1002,7 @@ namespace RENRITIA.Library.DataAccess.Adapter
                          @"SELECT DISTINCT Status as STATUS FROM [#_Schema_User_#].[DispatchMessage]", conn);
 
                 var tmp = SqlCommandFactory.ExecuteAsObjectList(conn, sql, null);
-                foreach(var item in tmp)
+                foreach(dynamic item in tmp)
                 {
                     rtnVal.Add(item.STATUS);
                 }

@@ -1,0 +1,1 @@
+namespace RENRITIA.Library.Services.ServiceModel { class Placeholder {} }

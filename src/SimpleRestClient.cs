@@ -1,0 +1,43 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Text;
+
+namespace RENRITIA.Library
+{
+    /// <summary>
+    /// Plain HTTP calls that return the response body.
+    /// </summary>
+    public static class SimpleRestClient
+    {
+        public static string Get(string url, string user, string password)
+        {
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                if (!string.IsNullOrEmpty(user))
+                    client.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
+                return client.DownloadString(url);
+            }
+        }
+
+        public static string Post(string url, byte[] data)
+        {
+            using (var client = new WebClient())
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "text/plain";
+                return Encoding.UTF8.GetString(client.UploadData(url, "POST", data));
+            }
+        }
+
+        public static string PostForm(string url, Dictionary<string, string> fields)
+        {
+            var form = string.Join("&", fields.Select(a => Uri.EscapeDataString(a.Key) + "=" + Uri.EscapeDataString(a.Value ?? "")));
+            using (var client = new WebClient())
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                return Encoding.UTF8.GetString(client.UploadData(url, "POST", Encoding.UTF8.GetBytes(form)));
+            }
+        }
+    }
+}
