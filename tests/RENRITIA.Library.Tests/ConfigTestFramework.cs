@@ -5,6 +5,7 @@ using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 [assembly: TestFramework("RENRITIA.Library.Tests.ConfigTestFramework", "RENRITIA.Library.Tests")]
 
 namespace RENRITIA.Library.Tests
