@@ -1,1 +1,0 @@
-namespace RENRITIA.Library.Services.ServiceModel { class Placeholder {} }
