@@ -192,7 +192,7 @@ namespace RENRITIA.Library.Domain
 
             // The JSON is put in the query string as it is, with no URL encoding.
             string ctx = JsonConvert.SerializeObject(args);
-            string qurl = string.Format("{0}Endpoint/{1}?ctx={2}", url, name, ctx);
+            string qurl = string.Format("{0}EndPoint/{1}?ctx={2}", url, name, ctx);
 
             try
             {

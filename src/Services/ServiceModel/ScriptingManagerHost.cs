@@ -94,7 +94,7 @@ namespace RENRITIA.Library.Services.ServiceModel
             {
                 _ServiceHost = new WebServiceHost(new DispatchManagementService(this), new Uri(BaseAddress));
                 var binding = new System.ServiceModel.WebHttpBinding { MaxReceivedMessageSize = int.MaxValue };
-                _ServiceHost.AddServiceEndpoint(typeof(IDispatchManagementControl), binding, "").Behaviors.Add(new NewtonsoftJsonBehavior());
+                _ServiceHost.AddServiceEndpoint(typeof(IDispatchManagementControl), binding, "").Behaviors.Add(new MonoWebHttpBehavior());
                 _ServiceHost.Open();
                 Log("Info", "Management API listening on " + BaseAddress);
             }
