@@ -396,13 +396,13 @@ namespace RENRITIA.Library.Scripting
         /// <param name="statement">The script code</param>
         /// <param name="debug">true if debug</param>
         /// <returns>List of compiler errors</returns>
-        public static List<CompilerError> CompileVB(string assemblyName, string statement, bool debug)
+        public static List<CompilerError> CompileVB(string assemblyName, string statement, bool debug, string[] additionalAssemblies = null)
         {
             var errors = new List<CompilerError>();
 
             VBCodeProvider provider = new Microsoft.VisualBasic.VBCodeProvider();
             CompilerParameters parameters = new CompilerParameters();
-            parameters.OutputAssembly = string.Format("{0}{1}", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), assemblyName);
+            parameters.OutputAssembly = GetAilAssemblyFolder() + assemblyName;
 
             parameters.ReferencedAssemblies.Add("System.dll");
             parameters.ReferencedAssemblies.Add("System.Configuration.dll");
@@ -425,6 +425,8 @@ namespace RENRITIA.Library.Scripting
                 if(!string.IsNullOrEmpty(a))
                     parameters.ReferencedAssemblies.Add(a);
             }
+            if (additionalAssemblies != null)
+                parameters.ReferencedAssemblies.AddRange(additionalAssemblies);
 
             parameters.WarningLevel = 3;
             parameters.GenerateExecutable = false;
@@ -449,7 +451,7 @@ namespace RENRITIA.Library.Scripting
                 Compiled[assemblyName] = results.CompiledAssembly;
             }
 
-            File.Delete(parameters.OutputAssembly);
+            CachedFiles[assemblyName] = parameters.OutputAssembly;
 
             return errors;
         }
@@ -542,7 +544,7 @@ namespace RENRITIA.Library.Scripting
 
             results = provider.CompileAssemblyFromSource(parameters, statement);
 
-            if (results.Errors.Count > 0)
+            if (results.Errors.HasErrors)
             {
                 foreach (CompilerError x in results.Errors)
                 {
