@@ -108,7 +108,7 @@ namespace RENRITIA.Library.MessageQ
                     }
                     else
                     {
-                        _QWriters[name] = currentQ;
+                        _QWriters[listenQ.Name] = currentQ;
                     }
 
                 }
