@@ -63,15 +63,15 @@ namespace RENRITIA.Library.DataAccess.Adapter
         }
 
         /// <summary>
-        /// Adds a key/value pair unless that exact pair is already stored. The result is true on
-        /// both paths, so it never tells the caller whether a row was inserted.
+        /// Adds a key/value pair unless that exact pair is already stored. The result is false when
+        /// it was already stored.
         /// </summary>
         public static bool AddState(string itemKey, string value)
         {
             // The existence check and the insert run on separate connections, so two concurrent
             // callers can both pass the check and insert duplicates.
             if (StateExists(itemKey, value))
-                return true;
+                return false;
 
             using (var connection = SqlCommandFactory.GetDatabase("AiDb"))
             {
