@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -36,7 +37,16 @@ namespace RENRITIA.Library
             using (var client = new WebClient())
             {
                 client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                return Encoding.UTF8.GetString(client.UploadData(url, "POST", Encoding.UTF8.GetBytes(form)));
+                try
+                {
+                    return Encoding.UTF8.GetString(client.UploadData(url, "POST", Encoding.UTF8.GetBytes(form)));
+                }
+                catch (WebException ex) when (ex.Response != null)
+                {
+                    // A refusal (e.g. a token server's 400) carries its answer in the body.
+                    using (var reader = new StreamReader(ex.Response.GetResponseStream()))
+                        return reader.ReadToEnd();
+                }
             }
         }
     }

@@ -52,6 +52,7 @@ namespace RENRITIA.Library
             try
             {
                 using (var mail = new MailMessage())
+                using (mail.Attachments) // Mono's MailMessage.Dispose leaves the attachment files open
                 using (var client = new SmtpClient(config.MailServer, config.Port ?? 25))
                 {
                     mail.From = new MailAddress(config.MailFrom);
