@@ -234,13 +234,8 @@ namespace RENRITIA.Library.Services.ServiceModel
             ScriptEngine.EventScriptCache.Remove(script.Name);
             ScriptEngine.TaskScriptsCache.Remove(script.Name);
             ScriptEngine.EndpointScriptCache.Remove(script.Name);
-            if (IsModule(script) && ScriptEngine.Compiled.ContainsKey(script.AssemblyName))
-            {
-                // later scripts compile against the module
+            if (IsModule(script) && !failed)
                 ScriptEngine.Modules[script.Name] = ScriptEngine.Compiled[script.AssemblyName];
-                if (ScriptEngine.CachedFiles.ContainsKey(script.AssemblyName) && File.Exists(ScriptEngine.CachedFiles[script.AssemblyName]))
-                    ScriptEngine.ReferencedAssemblies.AddIfNotExist(ScriptEngine.CachedFiles[script.AssemblyName]);
-            }
             Scripts[script.Name] = script;
             if (_Ready && script.MessageType == MessageTypeEnum.Task.ToString())
                 StartTask(script.Name);
@@ -248,14 +243,17 @@ namespace RENRITIA.Library.Services.ServiceModel
         }
 
         /// <summary>
-        /// Compiles a script by its language; error lines count from the first line of its body.
+        /// Compiles a script by its language against its additional references and the modules'
+        /// files; error lines count from the first line of its body.
         /// </summary>
-        private static List<CompilerError> Compile(DispatchMessageType script)
+        private List<CompilerError> Compile(DispatchMessageType script)
         {
             var definition = ScriptEngine.GetScript(script);
+            var references = GetProperties<EventProperties>(script).AdditionalReferences.Concat(Scripts.Values
+                .Where(a => a.Name != script.Name && ScriptEngine.Modules.ContainsKey(a.Name)).Select(a => ScriptEngine.CachedFiles[a.AssemblyName])).ToArray();
             var errors = definition.Language == ScriptLanguageEnum.VB
-                ? ScriptEngine.CompileVB(script.AssemblyName, definition.Text, false)
-                : ScriptEngine.Compile(script.AssemblyName, definition.Text, false, GetProperties<EventProperties>(script).AdditionalReferences);
+                ? ScriptEngine.CompileVB(script.AssemblyName, definition.Text, false, references)
+                : ScriptEngine.Compile(script.AssemblyName, definition.Text, false, references);
             foreach (var error in errors)
                 error.Line -= definition.HeaderLineCount - 1;
             return errors;
