@@ -497,7 +497,11 @@ namespace RENRITIA.Library.Services.ServiceModel
                 queue.Head = next;
                 queue.HeldSince = DateTime.UtcNow;
                 // a message found waiting for its acknowledgement holds the queue again
-                return next.Status == StatusTypes.PendingAck ? null : next;
+                if (next.Status == StatusTypes.PendingAck)
+                    return null;
+                // only an acknowledgement that comes after this run releases the queue
+                AckManager.Remove(next.Id);
+                return next;
             }
         }
 
