@@ -4,9 +4,11 @@
 #   - SMTP on port 2525: Debian's python3-aiosmtpd, storing each mail in the maildir SMTP_MAILDIR
 #     (exported; a new temporary folder unless already set)
 #   - the AppCore token server stand-in (stubs/AppCoreTokenServer) on port 9010
+# with the vbnc stand-in (stubs/vbnc) on PATH, for the VB scripts.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 made=""
+export PATH="$here/vbnc:$PATH"
 [ -n "${SMTP_MAILDIR:-}" ] || { made="$(mktemp -d)"; SMTP_MAILDIR="$made/mail"; }
 export SMTP_MAILDIR
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$SMTP_MAILDIR" & smtp=$!
