@@ -276,10 +276,11 @@ namespace RENRITIA.Library.Tests
         {
             _f.Client.Enqueue("activex", "bridged", "B1");
             var folder = Path.Combine(Queues.FileQueues, "files");
-            Queues.WaitFor(() => Directory.Exists(folder) && Directory.GetFiles(folder).Length > 0);
+            var queue = new MessageQueue(Queues.Path("activex"));
+            Queues.WaitFor(() => Directory.Exists(folder) && Directory.GetFiles(folder).Length > 0 && queue.GetAllMessages().Length == 0);
 
             Assert.Equal("bridged", File.ReadAllText(Directory.GetFiles(folder).Single()));
-            Assert.Empty(new MessageQueue(Queues.Path("activex")).GetAllMessages());
+            Assert.Empty(queue.GetAllMessages());
         }
 
         [Fact]
