@@ -17,7 +17,8 @@ namespace RENRITIA.Library.Auth
 
                 using (PrincipalContext pc = new PrincipalContext(ContextType.Domain, dn))
                 {
-                    return pc.ValidateCredentials(username, password);
+                    // An empty password would bind anonymously and pass.
+                    return !String.IsNullOrEmpty(password) && pc.ValidateCredentials(username, password);
                 }
             }
             catch (Exception err)

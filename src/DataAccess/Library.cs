@@ -843,7 +843,8 @@ namespace RENRITIA.Library.DataAccess
                 // cache reader index by column name for faster performance.
                 Dictionary<string, int> readerColumns = new Dictionary<string, int>();
                 for (int i = 0; i < r.FieldCount; i++)
-                    readerColumns.Add(r.GetName(i).ToLower(), i);
+                    if (!readerColumns.ContainsKey(r.GetName(i).ToLower()))
+                        readerColumns.Add(r.GetName(i).ToLower(), i);
 
                 // get a map of the properties to match the column indexes
                 Dictionary<int, PropertyInfo> matchColumns = new Dictionary<int, PropertyInfo>();

@@ -38,16 +38,17 @@ namespace RENRITIA.Library.Domain
         /// <returns></returns>
         internal static ReaderWriterLockSlim GetQueueLock(string qname)
         {
-            // The check and the insert are two separate steps, so two threads asking for a new
-            // name at once can each create a lock and get different ones.
-            if (_QueueLocks.ContainsKey(qname))
+            lock (_QueueLocks)
             {
-                return _QueueLocks[qname];
-            }
-            else
-            {
-                _QueueLocks[qname] = new ReaderWriterLockSlim();
-                return _QueueLocks[qname];
+                if (_QueueLocks.ContainsKey(qname))
+                {
+                    return _QueueLocks[qname];
+                }
+                else
+                {
+                    _QueueLocks[qname] = new ReaderWriterLockSlim();
+                    return _QueueLocks[qname];
+                }
             }
         }
 
@@ -166,10 +167,9 @@ namespace RENRITIA.Library.Domain
                 throw new Exception("Url must end with a '/'");
             }
 
-            // The content is sent as ASCII, so characters outside ASCII become '?'. A failed
-            // result is thrown with the server's message.
+            // The content is sent as UTF-8. A failed result is thrown with the server's message.
             var res = JsonConvert.DeserializeObject<InvokeScriptResult>(
-                SimpleRestClient.Post($"{url}RunScript/{name}?", System.Text.Encoding.ASCII.GetBytes(content)));
+                SimpleRestClient.Post($"{url}RunScript/{name}?", System.Text.Encoding.UTF8.GetBytes(content)));
 
             if (!res.Success)
             {
@@ -190,9 +190,8 @@ namespace RENRITIA.Library.Domain
                 throw new Exception("Url must end with a '/'");
             }
 
-            // The JSON is put in the query string as it is, with no URL encoding.
             string ctx = JsonConvert.SerializeObject(args);
-            string qurl = string.Format("{0}EndPoint/{1}?ctx={2}", url, name, ctx);
+            string qurl = string.Format("{0}EndPoint/{1}?ctx={2}", url, name, Uri.EscapeDataString(ctx));
 
             try
             {

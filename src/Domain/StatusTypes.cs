@@ -28,6 +28,7 @@ namespace RENRITIA.Library.Domain
             if (s == PendingAck) { return true; }
             if (s == Failed) { return true; }
             if (s == Cancelled) { return true; }
+            if (s == Expired) { return true; }
             if (s == Delete) { return true; }
             if (s == FailedAck) { return true; }
             if (s == Blocking) { return true; }

@@ -1,5 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
+using RENRITIA.Library.Domain;
 using System;
 using System.IO;
 using System.Messaging;
@@ -16,7 +18,8 @@ namespace RENRITIA.Library.MessageQ
     {
         private static readonly JsonSerializerSettings DefaultSerializerSettings = new JsonSerializerSettings
         {
-            TypeNameHandling = TypeNameHandling.Objects
+            TypeNameHandling = TypeNameHandling.Objects,
+            SerializationBinder = new MessageTypeBinder()
         };
 
         private readonly JsonSerializerSettings _serializerSettings;
@@ -117,5 +120,20 @@ namespace RENRITIA.Library.MessageQ
             message.BodyType = 0; //string encoded json
         }
 
+        /// <summary>
+        /// Names every type when writing; reads only the message type the queues carry (as the XML
+        /// formatter does), so a sender cannot have a type of its choosing built.
+        /// </summary>
+        private class MessageTypeBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if (typeName != typeof(DispatchMessage).FullName)
+                {
+                    throw new JsonSerializationException("A queue message body is not read as " + typeName);
+                }
+                return typeof(DispatchMessage);
+            }
+        }
     }
 }

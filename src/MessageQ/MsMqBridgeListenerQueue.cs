@@ -46,7 +46,7 @@ namespace RENRITIA.Library.MessageQ
             MessageQueue[] queues = MessageQueue.GetPublicQueuesByMachine("localhost");
             foreach (MessageQueue q in queues)
             {
-                if (q.QueueName.EndsWith(queueName, StringComparison.OrdinalIgnoreCase))
+                if (("\\" + q.QueueName).EndsWith("\\" + queueName, StringComparison.OrdinalIgnoreCase))
                 {
                     qlist = q;
                     break;
@@ -68,7 +68,7 @@ namespace RENRITIA.Library.MessageQ
             MessageQueue[] queues = MessageQueue.GetPrivateQueuesByMachine("localhost");
             foreach (MessageQueue q in queues)
             {
-                if (q.QueueName.EndsWith(queueName, StringComparison.OrdinalIgnoreCase))
+                if (("\\" + q.QueueName).EndsWith("\\" + queueName, StringComparison.OrdinalIgnoreCase))
                 {
                     qlist = q;
                     break;
@@ -110,7 +110,7 @@ namespace RENRITIA.Library.MessageQ
             }
             else if (properties.Formatter == QueueFormatterType.Binary)
             {
-                ProcessQueue.Formatter = new BinaryMessageFormatter();
+                ProcessQueue.Formatter = new StringBinaryMessageFormatter();
             }
             else if (properties.Formatter == QueueFormatterType.Json)
             {
@@ -204,7 +204,7 @@ namespace RENRITIA.Library.MessageQ
                         try
                         {                               
                             RedirectMessage(msg);
-                            ProcessQueue.Receive();
+                            ProcessQueue.ReceiveById(msg.Id);
                             this.State.Processed++;
                         }
                         catch (Exception err)
@@ -223,7 +223,7 @@ namespace RENRITIA.Library.MessageQ
                     if (msmq_err.MessageQueueErrorCode != MessageQueueErrorCode.IOTimeout)
                     {
                         ConfigLogger.Instance.LogCritical(LogCategory, msmq_err);
-                        OnConnectionError(this, new MsMqConnectionErrorEventArgs(msmq_err.Message));
+                        OnConnectionError?.Invoke(this, new MsMqConnectionErrorEventArgs(msmq_err.Message));
                         ThreadRunning.Set();
                     }
                 }

@@ -135,8 +135,9 @@ namespace RENRITIA.Library.MessageQ
             {
                 return JsonConvert.DeserializeObject<MsMqMessageParameters>(additionalParameters);
             }
-            catch
+            catch (Exception err)
             {
+                ConfigLogger.Instance.LogError(LogCategory, "Additional parameters not read, sending with the defaults: " + err.Message);
                 return new MsMqMessageParameters();
             }
         }

@@ -210,7 +210,7 @@ namespace RENRITIA.Library.MessageQ
                     {
                         totalMessages++;
                         var message = en.Current;
-                        if (message.ArrivedTime.AddDays(journalQueuePurgeInDays) < DateTime.UtcNow)
+                        if (message.ArrivedTime.AddDays(journalQueuePurgeInDays) < DateTime.Now)
                         {
                             queue.ReceiveById(message.Id);
                             messagesPurged++;
@@ -482,7 +482,8 @@ namespace RENRITIA.Library.MessageQ
 
             foreach (KeyValuePair<string, IListeningQueue> kp in _QBadListeners)
             {
-                State.Sources.Add(kp.Value.State);
+                if (!State.Sources.Contains(kp.Value.State))
+                    State.Sources.Add(kp.Value.State);
             }
 
             return State;

@@ -118,7 +118,7 @@ namespace RENRITIA.Library.MessageQ
         {
             foreach (MessageQueue mq in MessageQueue.GetPublicQueuesByMachine("localhost"))
             {
-                if (mq.QueueName.EndsWith(queueName, StringComparison.OrdinalIgnoreCase))
+                if (("\\" + mq.QueueName).EndsWith("\\" + queueName, StringComparison.OrdinalIgnoreCase))
                 {
                     return mq;
                 }
@@ -131,7 +131,7 @@ namespace RENRITIA.Library.MessageQ
         {
             foreach (MessageQueue mq in MessageQueue.GetPrivateQueuesByMachine("localhost"))
             {
-                if (mq.QueueName.EndsWith(queueName, StringComparison.OrdinalIgnoreCase))
+                if (("\\" + mq.QueueName).EndsWith("\\" + queueName, StringComparison.OrdinalIgnoreCase))
                 {
                     return mq;
                 }
@@ -194,7 +194,7 @@ namespace RENRITIA.Library.MessageQ
             }
             else if (properties.Formatter == QueueFormatterType.Binary)
             {
-                ProcessQueue.Formatter = new BinaryMessageFormatter();
+                ProcessQueue.Formatter = new StringBinaryMessageFormatter();
             }
             else if (properties.Formatter == QueueFormatterType.Json)
             {
@@ -259,7 +259,7 @@ namespace RENRITIA.Library.MessageQ
             catch (Exception ex)
             {
                 ConfigLogger.Instance.LogCritical(LogCategory, ex);
-                OnConnectionError(this, new MsMqConnectionErrorEventArgs(ex.Message));
+                OnConnectionError?.Invoke(this, new MsMqConnectionErrorEventArgs(ex.Message));
             }
         }
     }

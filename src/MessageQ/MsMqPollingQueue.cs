@@ -30,7 +30,7 @@ namespace RENRITIA.Library.MessageQ
             MessageQueue[] queues = MessageQueue.GetPublicQueuesByMachine("localhost");
             foreach (MessageQueue q in queues)
             {
-                if (q.QueueName.EndsWith(queueName, StringComparison.OrdinalIgnoreCase))
+                if (("\\" + q.QueueName).EndsWith("\\" + queueName, StringComparison.OrdinalIgnoreCase))
                 {
                     qlist = q;
                     break;
@@ -50,7 +50,7 @@ namespace RENRITIA.Library.MessageQ
             MessageQueue[] queues = MessageQueue.GetPrivateQueuesByMachine("localhost");
             foreach (MessageQueue q in queues)
             {
-                if (q.QueueName.EndsWith(queueName,StringComparison.OrdinalIgnoreCase))
+                if (("\\" + q.QueueName).EndsWith("\\" + queueName,StringComparison.OrdinalIgnoreCase))
                 {
                     qlist = q;
                     break;
@@ -90,7 +90,7 @@ namespace RENRITIA.Library.MessageQ
             }
             if (properties.Formatter == QueueFormatterType.Binary)
             {
-                _ProcessQueue.Formatter = new BinaryMessageFormatter();
+                _ProcessQueue.Formatter = new StringBinaryMessageFormatter();
             }
         }
 
@@ -143,8 +143,15 @@ namespace RENRITIA.Library.MessageQ
                         if (msg != null)
                         {
                             
-                            ReceiveMessage(this, msg);
-                            _ProcessQueue.Receive();
+                            try
+                            {
+                                ReceiveMessage(this, msg);
+                            }
+                            catch (Exception rElseE)
+                            {
+                                ConfigLogger.Instance.LogCritical(LogCategory, rElseE);
+                            }
+                            _ProcessQueue.ReceiveById(msg.Id);
                         }
                     }
                 }
@@ -153,7 +160,7 @@ namespace RENRITIA.Library.MessageQ
                     if (msmq_err.MessageQueueErrorCode != MessageQueueErrorCode.IOTimeout)
                     {
                         ConfigLogger.Instance.LogCritical(LogCategory, msmq_err);
-                        OnConnectionError(this, new EventArgs());
+                        OnConnectionError?.Invoke(this, new EventArgs());
                         ThreadRunning.Set();
                     }
                 }

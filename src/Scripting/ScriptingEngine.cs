@@ -26,7 +26,7 @@ namespace RENRITIA.Library.Scripting
         /// <summary>
         /// Dictionary collection of active message ids and their associated response
         /// </summary>
-        private static TDictionary<long, string> _Collection;
+        private static TDictionary<long, string> _Collection = new TDictionary<long, string>();
         /// <summary>
         /// Thread safe dictionary collection of active message ids and their associated response
         /// </summary>
@@ -192,7 +192,7 @@ namespace RENRITIA.Library.Scripting
 
             IDispatchTaskScript script;
 
-            if (TaskScriptsCache.ContainsKey(className))
+            if (TaskScriptsCache.ContainsKey(className) && TaskScriptsCache[className].GetType() == type)
             {
                 script = TaskScriptsCache[className];
             }

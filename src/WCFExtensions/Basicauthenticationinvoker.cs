@@ -120,8 +120,8 @@ namespace RENRITIA.Library.WCFExtensions
                 {
                     Logger log = ConfigLogger.Instance;
                     log.LogCritical(LogCategory,
-                                    $"HttpEndpointBasicAuthType class name is not configured in app.config, defaulting to AlwaysAuthorize");
-                    AuthorizationImplementation = new AlwaysAuthorize();
+                                    $"HttpEndpointBasicAuthType class name is not configured in app.config, defaulting to AlwaysDeny");
+                    AuthorizationImplementation = new AlwaysDeny();
                 }
                 else
                 {
@@ -200,7 +200,7 @@ namespace RENRITIA.Library.WCFExtensions
                     string[] splitSegments = authHeader.Split(new[] {' '});
                     if(splitSegments.Length == 2 && splitSegments[0].Equals("basic", StringComparison.OrdinalIgnoreCase))
                     {
-                        authHeader = Encoding.ASCII.GetString(Convert.FromBase64String(splitSegments[1]));
+                        authHeader = Encoding.UTF8.GetString(Convert.FromBase64String(splitSegments[1]));
                         splitSegments = new[] {"", ""};
                         int offset = authHeader.IndexOf(':');
                         if(offset > 0)

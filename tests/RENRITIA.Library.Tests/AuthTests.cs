@@ -75,7 +75,7 @@ namespace RENRITIA.Library.Tests
         [InlineData("RENRITIA.Library.Auth.SimpleFile", "admin:Adm1n-Pass", HttpStatusCode.OK)]
         [InlineData("RENRITIA.Library.Auth.SimpleFile", null, HttpStatusCode.Unauthorized)]
         [InlineData("RENRITIA.Library.Auth.SimpleFile", "admin:wrong", HttpStatusCode.Unauthorized)]
-        [InlineData(null, "anyone:x", HttpStatusCode.OK)]
+        [InlineData(null, "anyone:x", HttpStatusCode.Unauthorized)]
         [InlineData("No.Such.Provider", "admin:Adm1n-Pass", HttpStatusCode.Unauthorized)]
         public void BasicAuthOnRestOperation(string authType, string credentials, HttpStatusCode expected)
         {

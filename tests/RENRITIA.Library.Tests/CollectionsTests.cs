@@ -24,6 +24,9 @@ namespace RENRITIA.Library.Tests
             foreach (var item in list)
                 Assert.StartsWith("item", item);
             Assert.Equal(1000, list.Count);
+            var view = list.AsReadOnly();
+            list.Add("late");
+            Assert.Equal(1000, view.Count);
             Assert.Equal(1000, dictionary.Count);
             Assert.True(dictionary.Remove(5) && !dictionary.ContainsKey(5));
             Assert.Equal(999, dictionary.Keys.Count);

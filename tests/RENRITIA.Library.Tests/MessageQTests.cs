@@ -165,14 +165,53 @@ namespace RENRITIA.Library.Tests
             var received = new List<string>();
             var polling = new MsMqPollingQueue();
             polling.ConnectQueue("string", new MsMqQueueProperties());
-            polling.ReceiveMessage += (sender, m) => { lock (received) received.Add(m.ReadRawData(Encoding.UTF8)); };
+            polling.ReceiveMessage += (sender, m) =>
+            {
+                lock (received) received.Add(m.ReadRawData(Encoding.UTF8));
+                if (m.Label == "bad")
+                    throw new InvalidOperationException("bad");
+            };
             polling.Listen();
+            _client.Enqueue("string", "failing", "bad");
             _client.Enqueue("string", "polled", "p");
-            Queues.WaitFor(() => received.Count > 0);
+            Queues.WaitFor(() => received.Count > 1);
             polling.CancelListen();
 
-            Assert.Equal(new[] { "polled" }, received);
+            Assert.Equal(new[] { "failing", "polled" }, received);
             Assert.Empty(polling.ProcessQueue.GetAllMessages());
+        }
+
+        [Fact]
+        public void PollingQueueWithoutAConnectionErrorHandlerStopsWhenItsQueueGoes()
+        {
+            var polling = new MsMqPollingQueue();
+            polling.ConnectQueue("string", new MsMqQueueProperties());
+            polling.ReceiveMessage += (sender, m) => { };
+            polling.Listen();
+            Directory.Delete(Queues.Folder("string"), true);
+            Assert.True(polling.RunningThread.Join(TimeSpan.FromSeconds(15)));
+            Assert.True(polling.ThreadRunning.WaitOne(0));
+        }
+
+        [Fact]
+        public void QueuesAreFoundByTheirWholeName()
+        {
+            MessageQueue.Create(Queues.Path("context"));
+            Directory.Delete(Queues.Folder("text"), true);
+            Assert.Null(MsMqListeningQueue.Get("text"));
+            Assert.Null(MsMqBridgeListenerQueue.Get("text"));
+            Assert.Null(MsMqPollingQueue.Get("text"));
+            Assert.Equal(@"private$\context", MsMqListeningQueue.Get("context").QueueName);
+        }
+
+        [Fact]
+        public void JsonBodyMakesNoTypeButADispatchMessage()
+        {
+            var queue = new MessageQueue(Queues.Path("json")) { Formatter = new JsonMessageFormatter() };
+            queue.Send(new DispatchMessage { Name = "typed" });
+            queue.Send(new FailureEvent { Name = "other" });
+            Assert.Equal("typed", ((DispatchMessage)queue.Receive().Body).Name);
+            Assert.Contains("\"Name\":\"other\"", queue.Receive().ReadMessageBody());
         }
 
         [Fact]
@@ -281,6 +320,14 @@ namespace RENRITIA.Library.Tests
 
             Assert.Equal("bridged", File.ReadAllText(Directory.GetFiles(folder).Single()));
             Assert.Empty(queue.GetAllMessages());
+        }
+
+        [Fact]
+        public void BinaryQueueHandsOnTheRawBodyOfAnObjectThatIsNoString()
+        {
+            var before = _f.Host.Sent.Count;
+            new MessageQueue(Queues.Path("binary")) { Formatter = new BinaryMessageFormatter() }.Send(new Version(1, 2));
+            Assert.Contains("System.Version", _f.Host.WaitForSent(before)[2]);
         }
 
         [Fact]

@@ -143,6 +143,7 @@ namespace RENRITIA.Library.Tests
             var before = DateTime.UtcNow;
 
             Assert.Equal(StatusTypes.Cancelled, Run(lang, "status:Cancelled").Status);
+            Assert.Equal(StatusTypes.Expired, Run(lang, "status:Expired").Status);
             var waiting = Run(lang, "wait");
             var redo = Run(lang, "redo:again");
             var pending = Run(lang, "ack:T42");
@@ -204,6 +205,21 @@ namespace RENRITIA.Library.Tests
             Assert.Equal("Script [Nothing] is undefined or not available", Assert.Throws<ApplicationException>(() => ctx.InvokeScript(ctx, "Nothing", "")).Message);
             ctx.IsDesignMode = true;
             Assert.Equal("", ctx.InvokeScript(ctx, "Nothing", ""));
+        }
+
+        [Fact]
+        public void ARecompiledTaskScriptRunsItsNewCode()
+        {
+            var logged = Logged(() =>
+            {
+                foreach (var text in new[] { "first", "second" })
+                {
+                    var task = new DispatchMessageType { Name = "Again", MessageType = "Task", Script = "LogMessage(\"Info\", \"" + text + "\");" };
+                    ScriptEngine.Compile(task.AssemblyName, ScriptEngine.GetScript(task).Text, false, null);
+                    ScriptEngine.ExecuteTask(task);
+                }
+            });
+            Assert.Equal(new object[] { "first", "second" }, logged.ConvertAll(a => a.LogMessage));
         }
 
         [Fact]

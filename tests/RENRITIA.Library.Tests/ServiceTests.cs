@@ -59,8 +59,10 @@ namespace RENRITIA.Library.Tests
             try
             {
                 Assert.Equal("hi/", JsonConvert.DeserializeObject<string>(SimpleRestClient.Get(BaseAddress + "EndPoint/Echo?ctx=hi", "", "")));
-                Assert.Equal("\"x\"/", new BaseContext().InvokeEndpoint(BaseAddress, "Echo", "x"));
+                Assert.Equal("\"a b+c#d\"/", new BaseContext().InvokeEndpoint(BaseAddress, "Echo", "a b+c#d"));
                 new BaseContext().InvokeScript(BaseAddress, "Echo", "y");
+                new BaseContext().InvokeScript(BaseAddress, "Hello", "café");
+                Assert.Equal("café", new StateHelper().Get("hello"));
                 Assert.Contains("not running", Assert.Throws<Exception>(() => new BaseContext().InvokeScript(BaseAddress, "Nope", "")).Message);
                 Assert.Contains("\"Name\":\"Tick\"", SimpleRestClient.Get(BaseAddress + "Scripts/Stats", "", ""));
 

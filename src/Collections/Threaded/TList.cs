@@ -126,6 +126,10 @@ namespace RENRITIA.Library.Collections.Threaded
             }
             // No so dispose
             Disposed = true;
+            if (disposing)
+            {
+                _LockList.Dispose();
+            }
         }
 
         /// <summary>
@@ -206,7 +210,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.AsReadOnly();
+                return new List<T>(_MtList).AsReadOnly();
             }
             finally
             {

@@ -48,9 +48,7 @@ namespace RENRITIA.Library.MessageQ.Helpers
             catch (Exception ex)
             {
                 ConfigLogger.Instance.LogCritical(LogCategory, ex);
-                // Failures return this fixed text instead of throwing, so callers cannot tell it
-                // apart from a real body.
-                return "Unable to read message";
+                throw;
             }
         }
 
