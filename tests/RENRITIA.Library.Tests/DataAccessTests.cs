@@ -20,7 +20,7 @@ namespace RENRITIA.Library.Tests
         }
 
         [Fact]
-        public void D1_MessagesAreStoredClaimedFoundAndMaintained()
+        public void MessagesAreStoredClaimedFoundAndMaintained()
         {
             var a = Add("Order", "NotProcessed", "T1", "alpha beta");
             var b = Add("Order", "NotProcessed", "T2");
@@ -69,7 +69,7 @@ namespace RENRITIA.Library.Tests
         }
 
         [Fact]
-        public void D2_ScriptTypesAreVersionedPromotedAndRemoved()
+        public void ScriptTypesAreVersionedPromotedAndRemoved()
         {
             DispatchMessageTypeAdapter.Save(new DispatchMessageType { Name = "Invoice", MessageType = "Event", Script = "v1", Active = 1 });
             var dev = DispatchMessageTypeAdapter.GetDevelopmentScripts().Single();
@@ -105,7 +105,7 @@ namespace RENRITIA.Library.Tests
         }
 
         [Fact]
-        public void D3_StateRowsAreSetFoundAndPurged()
+        public void StateRowsAreSetFoundAndPurged()
         {
             Assert.True(DispatchMessageStateAdapter.AddState("job", "a"));
             Assert.True(DispatchMessageStateAdapter.AddState("job", "b"));
@@ -119,7 +119,7 @@ namespace RENRITIA.Library.Tests
         }
 
         [Fact]
-        public void B1_ScriptsKeepStateValues()
+        public void ScriptsKeepStateValues()
         {
             var ctx = new BaseContext();
             ctx.State.Set("count", 5);
@@ -144,7 +144,7 @@ namespace RENRITIA.Library.Tests
         }
 
         [Fact]
-        public void B2_StateQueuesKeepOrder()
+        public void StateQueuesKeepOrder()
         {
             var ctx = new BaseContext();
             ctx.StateQueueAdd("q", "a");
@@ -159,7 +159,7 @@ namespace RENRITIA.Library.Tests
         }
 
         [Fact]
-        public void B3_ScriptsCreateReadAndAcknowledgeMessages()
+        public void ScriptsCreateReadAndAcknowledgeMessages()
         {
             var ctx = new BaseContext();
             ctx.CreateDispatchMessage(" Ship ", "d1", new { TargetQueueName = "lane" });

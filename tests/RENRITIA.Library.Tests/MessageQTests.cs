@@ -313,7 +313,7 @@ namespace RENRITIA.Library.Tests
         [Fact]
         public void BridgeForwardsToTheTargetQueueThroughTheQueueLibrary()
         {
-            _f.Client.Enqueue("activex", "bridged", "B1");
+            _f.Client.Enqueue("activex", "bridged", "bridge");
             var folder = Path.Combine(Queues.FileQueues, "files");
             var queue = new MessageQueue(Queues.Path("activex"));
             Queues.WaitFor(() => Directory.Exists(folder) && Directory.GetFiles(folder).Length > 0 && queue.GetAllMessages().Length == 0);

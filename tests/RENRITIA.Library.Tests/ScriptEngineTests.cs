@@ -112,7 +112,7 @@ namespace RENRITIA.Library.Tests
         }
 
         [Theory, MemberData(nameof(Languages))]
-        public void C1_ScriptsOfEveryKindCompileAndAnEventScriptCompletesItsMessage(ScriptLanguageEnum lang)
+        public void ScriptsOfEveryKindCompileAndAnEventScriptCompletesItsMessage(ScriptLanguageEnum lang)
         {
             foreach (var name in new[] { "EventModule", "Event", "TaskModule", "Task", "EndpointModule", "Endpoint" })
                 Assert.Empty(_Fixture.Errors[name + lang]);
@@ -138,7 +138,7 @@ namespace RENRITIA.Library.Tests
         }
 
         [Theory, MemberData(nameof(Languages))]
-        public void B5_EventScriptSetsTheStatusItsMessageIsSavedWith(ScriptLanguageEnum lang)
+        public void EventScriptSetsTheStatusItsMessageIsSavedWith(ScriptLanguageEnum lang)
         {
             var before = DateTime.UtcNow;
 
@@ -181,7 +181,7 @@ namespace RENRITIA.Library.Tests
         }
 
         [Theory, MemberData(nameof(Languages))]
-        public void B4_InvokeScriptRunsEventTaskAndEndpointScriptsInProcess(ScriptLanguageEnum lang)
+        public void InvokeScriptRunsEventTaskAndEndpointScriptsInProcess(ScriptLanguageEnum lang)
         {
             var ctx = new TaskContext();
             object endpoint = null;
