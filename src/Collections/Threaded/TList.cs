@@ -20,19 +20,19 @@ namespace RENRITIA.Library.Collections.Threaded
         /// <summary>
         /// Underlying list.
         /// </summary>
-        private readonly List<T> _MtList;
+        private readonly List<T> _List;
 
         /// <summary>
         ///     Private variable to know if this object has been disposed.
         /// </summary>
-        private int _MDisposed;
+        private int _Disposed;
 
         /// <summary>
         /// Default constructor.
         /// </summary>
         public TList()
         {
-            _MtList = new List<T>();
+            _List = new List<T>();
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace RENRITIA.Library.Collections.Threaded
         /// <param name="capacity">The capacity.</param>
         public TList(int capacity)
         {
-            _MtList = new List<T>(capacity);
+            _List = new List<T>(capacity);
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace RENRITIA.Library.Collections.Threaded
         /// <param name="collection">The source collection.</param>
         public TList(IEnumerable<T> collection)
         {
-            _MtList = new List<T>(collection);
+            _List = new List<T>(collection);
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace RENRITIA.Library.Collections.Threaded
             List<T> list;
             try
             {
-                list = new List<T>(_MtList);
+                list = new List<T>(_List);
             }
             finally
             {
@@ -82,7 +82,7 @@ namespace RENRITIA.Library.Collections.Threaded
             List<T> list;
             try
             {
-                list = new List<T>(_MtList);
+                list = new List<T>(_List);
             }
             finally
             {
@@ -147,11 +147,11 @@ namespace RENRITIA.Library.Collections.Threaded
         {
             get
             {
-                return Thread.VolatileRead(ref _MDisposed) == 1;
+                return Thread.VolatileRead(ref _Disposed) == 1;
             }
             set
             {
-                Thread.VolatileWrite(ref _MDisposed, (value) ? 1 : 0);
+                Thread.VolatileWrite(ref _Disposed, (value) ? 1 : 0);
             }
         }
 
@@ -163,7 +163,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.Add(item);
+                _List.Add(item);
             }
             finally
             {
@@ -177,7 +177,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.AddRange(collection);
+                _List.AddRange(collection);
             }
             finally
             {
@@ -191,11 +191,11 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                if (_MtList.Contains(item))
+                if (_List.Contains(item))
                 {
                     return false;
                 }
-                _MtList.Add(item);
+                _List.Add(item);
                 return true;
             }
             finally
@@ -210,7 +210,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return new List<T>(_MtList).AsReadOnly();
+                return new List<T>(_List).AsReadOnly();
             }
             finally
             {
@@ -224,7 +224,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.BinarySearch(item);
+                return _List.BinarySearch(item);
             }
             finally
             {
@@ -238,7 +238,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.BinarySearch(item, comparer);
+                return _List.BinarySearch(item, comparer);
             }
             finally
             {
@@ -252,7 +252,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.BinarySearch(index, count, item, comparer);
+                return _List.BinarySearch(index, count, item, comparer);
             }
             finally
             {
@@ -268,7 +268,7 @@ namespace RENRITIA.Library.Collections.Threaded
                 _LockList.EnterReadLock();
                 try
                 {
-                    return _MtList.Capacity;
+                    return _List.Capacity;
                 }
                 finally
                 {
@@ -280,7 +280,7 @@ namespace RENRITIA.Library.Collections.Threaded
                 _LockList.EnterWriteLock();
                 try
                 {
-                    _MtList.Capacity = value;
+                    _List.Capacity = value;
                 }
                 finally
                 {
@@ -295,7 +295,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.Clear();
+                _List.Clear();
             }
             finally
             {
@@ -309,7 +309,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.Contains(item);
+                return _List.Contains(item);
             }
             finally
             {
@@ -323,7 +323,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.ConvertAll(converter);
+                return _List.ConvertAll(converter);
             }
             finally
             {
@@ -337,7 +337,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                _MtList.CopyTo(array, arrayIndex);
+                _List.CopyTo(array, arrayIndex);
             }
             finally
             {
@@ -353,7 +353,7 @@ namespace RENRITIA.Library.Collections.Threaded
                 _LockList.EnterReadLock();
                 try
                 {
-                    return _MtList.Count;
+                    return _List.Count;
                 }
                 finally
                 {
@@ -368,7 +368,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.Exists(match);
+                return _List.Exists(match);
             }
             finally
             {
@@ -382,7 +382,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.Find(match);
+                return _List.Find(match);
             }
             finally
             {
@@ -396,7 +396,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.FindAll(match);
+                return _List.FindAll(match);
             }
             finally
             {
@@ -410,7 +410,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.FindIndex(match);
+                return _List.FindIndex(match);
             }
             finally
             {
@@ -424,7 +424,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.FindIndex(startIndex, match);
+                return _List.FindIndex(startIndex, match);
             }
             finally
             {
@@ -438,7 +438,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.FindIndex(startIndex, count, match);
+                return _List.FindIndex(startIndex, count, match);
             }
             finally
             {
@@ -452,7 +452,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.FindLast(match);
+                return _List.FindLast(match);
             }
             finally
             {
@@ -466,7 +466,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.FindLastIndex(match);
+                return _List.FindLastIndex(match);
             }
             finally
             {
@@ -480,7 +480,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.FindLastIndex(startIndex, match);
+                return _List.FindLastIndex(startIndex, match);
             }
             finally
             {
@@ -494,7 +494,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.FindLastIndex(startIndex, count, match);
+                return _List.FindLastIndex(startIndex, count, match);
             }
             finally
             {
@@ -508,7 +508,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.ForEach(action);
+                _List.ForEach(action);
             }
             finally
             {
@@ -522,7 +522,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.GetRange(index, count);
+                return _List.GetRange(index, count);
             }
             finally
             {
@@ -536,7 +536,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.IndexOf(item);
+                return _List.IndexOf(item);
             }
             finally
             {
@@ -550,7 +550,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.IndexOf(item, index);
+                return _List.IndexOf(item, index);
             }
             finally
             {
@@ -564,7 +564,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.IndexOf(item, index, count);
+                return _List.IndexOf(item, index, count);
             }
             finally
             {
@@ -578,7 +578,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.Insert(index, item);
+                _List.Insert(index, item);
             }
             finally
             {
@@ -592,7 +592,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.InsertRange(index, range);
+                _List.InsertRange(index, range);
             }
             finally
             {
@@ -612,7 +612,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.LastIndexOf(item);
+                return _List.LastIndexOf(item);
             }
             finally
             {
@@ -626,7 +626,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.LastIndexOf(item, index);
+                return _List.LastIndexOf(item, index);
             }
             finally
             {
@@ -640,7 +640,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.LastIndexOf(item, index, count);
+                return _List.LastIndexOf(item, index, count);
             }
             finally
             {
@@ -654,7 +654,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                return _MtList.Remove(item);
+                return _List.Remove(item);
             }
             finally
             {
@@ -668,7 +668,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                return _MtList.RemoveAll(match);
+                return _List.RemoveAll(match);
             }
             finally
             {
@@ -682,7 +682,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.RemoveAt(index);
+                _List.RemoveAt(index);
             }
             finally
             {
@@ -696,7 +696,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.RemoveRange(index, count);
+                _List.RemoveRange(index, count);
             }
             finally
             {
@@ -710,7 +710,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.Reverse();
+                _List.Reverse();
             }
             finally
             {
@@ -724,7 +724,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.Reverse(index, count);
+                _List.Reverse(index, count);
             }
             finally
             {
@@ -738,7 +738,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.Sort();
+                _List.Sort();
             }
             finally
             {
@@ -752,7 +752,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.Sort(comparison);
+                _List.Sort(comparison);
             }
             finally
             {
@@ -766,7 +766,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.Sort(comparer);
+                _List.Sort(comparer);
             }
             finally
             {
@@ -780,7 +780,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.Sort(index, count, comparer);
+                _List.Sort(index, count, comparer);
             }
             finally
             {
@@ -794,7 +794,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterReadLock();
             try
             {
-                return _MtList.ToArray();
+                return _List.ToArray();
             }
             finally
             {
@@ -808,7 +808,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                _MtList.TrimExcess();
+                _List.TrimExcess();
             }
             finally
             {
@@ -822,7 +822,7 @@ namespace RENRITIA.Library.Collections.Threaded
             _LockList.EnterWriteLock();
             try
             {
-                return _MtList.TrueForAll(match);
+                return _List.TrueForAll(match);
             }
             finally
             {
