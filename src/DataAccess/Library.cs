@@ -534,16 +534,13 @@ namespace RENRITIA.Library.DataAccess
 
         private static DataSet ExecuteDisconnectedReader(DbCommand cmd)
         {
-            DataSet set = new DataSet();
-            // The DataSet created above is never returned; the result is a new set holding one
-            // table.
             DbDataReader reader = cmd.ExecuteReader();
 
             // Create a new table make the columns match up
             // iterate the reader creating a collection of data values. 
             // Insert each row of data
             // Return a disconnected dataset
-            DataTable dtRseult = new DataTable();
+            DataTable dtResult = new DataTable();
             try
             {
                 var fc = reader.FieldCount;
@@ -551,12 +548,12 @@ namespace RENRITIA.Library.DataAccess
                 {
                     // Column names come straight from the reader, so two result columns with the
                     // same name make Columns.Add throw a DuplicateNameException.
-                    dtRseult.Columns.Add(reader.GetName(i), reader.GetFieldType(i));
+                    dtResult.Columns.Add(reader.GetName(i), reader.GetFieldType(i));
                 }
 
                 // BeginLoadData suspends constraint checks and index updates during the bulk load;
                 // they resume at EndLoadData.
-                dtRseult.BeginLoadData();
+                dtResult.BeginLoadData();
                 var currentRes = new object[fc];
 
                 while (reader.Read())
@@ -566,14 +563,14 @@ namespace RENRITIA.Library.DataAccess
                     reader.GetValues(currentRes);
                     // With no primary key defined, LoadDataRow always adds a new row, and
                     // accepting changes leaves every row Unchanged.
-                    dtRseult.LoadDataRow(currentRes, true);
+                    dtResult.LoadDataRow(currentRes, true);
                 }
 
-                dtRseult.EndLoadData();
+                dtResult.EndLoadData();
 
                 // Only the first result set is read; further result sets from a batch or procedure
                 // are discarded when the reader closes.
-                return new DataSet() { Tables = { dtRseult } };
+                return new DataSet() { Tables = { dtResult } };
 
             }
             finally
@@ -674,7 +671,7 @@ namespace RENRITIA.Library.DataAccess
 
         public static void InsertEntity(DbConnection ctx, T entity, string tableName)
         {
-            StringBuilder nm = new StringBuilder(), vl = new StringBuilder();
+            StringBuilder markers = new StringBuilder(), columns = new StringBuilder();
             bool foundId = false;
             CheckConnection(ctx);
 
@@ -696,18 +693,16 @@ namespace RENRITIA.Library.DataAccess
                         // Unlike EntityExists, the Id match here ignores case, and an Id that is
                         // null is treated as missing.
                         if (p.Name.Equals("Id", StringComparison.OrdinalIgnoreCase)) foundId = true;
-                        if (nm.Length > 0) nm.Append(", ");
-                        if (vl.Length > 0) vl.Append(", ");
-                        // vl holds the column names and nm the parameter markers; despite their
-                        // names they land in the column list and VALUES list respectively.
-                        vl.Append(p.Name);
-                        nm.AppendFormat("@{0}", p.Name);
+                        if (markers.Length > 0) markers.Append(", ");
+                        if (columns.Length > 0) columns.Append(", ");
+                        columns.Append(p.Name);
+                        markers.AppendFormat("@{0}", p.Name);
                         parameters[p.Name] = p.GetValue(entity, null);
                     }
                 }
             }
 
-            string sql = string.Format("INSERT INTO [{0}] ({1}) VALUES ({2})", tableName, vl, nm);
+            string sql = string.Format("INSERT INTO [{0}] ({1}) VALUES ({2})", tableName, columns, markers);
             // The SQL is built before the Id check, but nothing runs unless an Id value was found,
             // so inserts always supply the key explicitly.
             if (!foundId)

@@ -95,7 +95,6 @@ namespace RENRITIA.Library.DataAccess.Adapter
         {
             using (var conn = SqlCommandFactory.GetDatabase("AiDb"))
             {
-                var dbType = DbHelper.GetDatabaseConnectionType(conn);
                 var sql =
                                 DbHelper.ParseParameters(@"SELECT ID, Name FROM [#_Schema_User_#].[Package] ORDER BY [Name]", conn);
                 var parms = new List<DbParameter>();
@@ -266,7 +265,6 @@ namespace RENRITIA.Library.DataAccess.Adapter
         /// <param name="id"></param>
         public static void Delete(long id)
         {
-            var backupCheck = ConfigurationManager.ConnectionStrings["AiDb"].ConnectionString;
             using (var conn = SqlCommandFactory.GetDatabase("AiDb"))
             {
                 var sql = DbHelper.ParseParameters(@"DELETE [#_Schema_User_#].[DispatchMessage] WHERE [Id] = @@Id", conn);
@@ -282,14 +280,13 @@ namespace RENRITIA.Library.DataAccess.Adapter
         /// <param name="p"></param>
         public static void SetPackage(Package p)
         {
-            var backupCheck = ConfigurationManager.ConnectionStrings["AiDb"].ConnectionString;
             using (var conn = SqlCommandFactory.GetDatabase("AiDb"))
             {
                 var sql = DbHelper.ParseParameters(@"UPDATE [#_Schema_User_#].[Package] SET [name] = @@name where ID = @@Id", conn);
                 var parms = new List<DbParameter>();
                 parms.Add(DbHelper.GetParameter(conn, "Name", p.Name));
                 parms.Add(DbHelper.GetParameter(conn, "Id", p.Id));
-                int rowsAffected = SqlCommandFactory.ExecuteCommand(conn, sql, parms.ToArray());
+                SqlCommandFactory.ExecuteCommand(conn, sql, parms.ToArray());
             }
 
         }
@@ -301,14 +298,13 @@ namespace RENRITIA.Library.DataAccess.Adapter
         /// <returns></returns>
         public static Package CreatePackage(string enteredText)
         {
-            var backupCheck = ConfigurationManager.ConnectionStrings["AiDb"].ConnectionString;
             using (var conn = SqlCommandFactory.GetDatabase("AiDb"))
             {
                 var sql = DbHelper.ParseParameters("INSERT INTO [#_Schema_User_#].[Package] (Name) VALUES ( @@name )", conn);
 
                 var parms = new List<DbParameter>();
                 parms.Add(DbHelper.GetParameter(conn, "name", enteredText));
-                int rowsAffected = SqlCommandFactory.ExecuteCommand(conn, sql, parms.ToArray());
+                SqlCommandFactory.ExecuteCommand(conn, sql, parms.ToArray());
 
                 // select 
                 sql = DbHelper.ParseParameters("SELECT [Id], [Name] FROM [#_Schema_User_#].[Package] WHERE Name = @@name", conn);
@@ -912,11 +908,11 @@ namespace RENRITIA.Library.DataAccess.Adapter
 
             var statusField = "Failed";
 
-            DispatchMessage var = DispatchMessageAdapter.Get(id);
-            if (var == null)
+            DispatchMessage message = DispatchMessageAdapter.Get(id);
+            if (message == null)
                 return false;
 
-            if (var.Status != "NotProcessed" && var.Status != "Blocking" && var.Status != "Redo" && var.Status != "PendingAck")
+            if (message.Status != "NotProcessed" && message.Status != "Blocking" && message.Status != "Redo" && message.Status != "PendingAck")
                 return false;
 
             using (var conn = SqlCommandFactory.GetDatabase("AiDb"))
@@ -942,11 +938,11 @@ namespace RENRITIA.Library.DataAccess.Adapter
 
             var statusField = "Failed";
 
-            DispatchMessage var = DispatchMessageAdapter.Get(userDefinedKey);
-            if (var == null)
+            DispatchMessage message = DispatchMessageAdapter.Get(userDefinedKey);
+            if (message == null)
                 return false;
 
-            if (var.Status != "NotProcessed" && var.Status != "Blocking" && var.Status != "Redo" && var.Status != "PendingAck")
+            if (message.Status != "NotProcessed" && message.Status != "Blocking" && message.Status != "Redo" && message.Status != "PendingAck")
                 return false;
 
             using (var conn = SqlCommandFactory.GetDatabase("AiDb"))
@@ -973,15 +969,15 @@ namespace RENRITIA.Library.DataAccess.Adapter
         /// <returns></returns>
         public static bool Resend(long id)
         {
-            DispatchMessage var = DispatchMessageAdapter.Get(id);
-            if (var == null)
+            DispatchMessage message = DispatchMessageAdapter.Get(id);
+            if (message == null)
                 return false;
 
-            var.Errors = string.Format("Resent message from id {0}", var.Id);
-            var.Status = "NotProcessed";
-            var.ProcessedTime = DateTime.UtcNow;
+            message.Errors = string.Format("Resent message from id {0}", message.Id);
+            message.Status = "NotProcessed";
+            message.ProcessedTime = DateTime.UtcNow;
 
-            DispatchMessageAdapter.Save(var);
+            DispatchMessageAdapter.Save(message);
 
             return true;
         }
@@ -1110,7 +1106,6 @@ ORDER BY [Id] DESC", conn);
                 List<DispatchMessage> results =
 
                   SqlCommandFactory<DispatchMessage>.ExecuteQuery(conn, true, sql, parms.ToArray());
-                var x = results.Count;
                 return results;
             }
         }

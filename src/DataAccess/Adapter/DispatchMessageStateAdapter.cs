@@ -1,7 +1,6 @@
 using RENRITIA.Library.Domain;
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Linq;
 using System.Web;
 
@@ -32,7 +31,6 @@ namespace RENRITIA.Library.DataAccess.Adapter
         /// </summary>
         public static void Delete(string itemKey)
         {
-            var connectionString = ConfigurationManager.ConnectionStrings["AiDb"].ConnectionString;
             using (var connection = SqlCommandFactory.GetDatabase("AiDb"))
             {
                 var sql = DbHelper.ParseParameters(@"DELETE FROM [#_Schema_User_#].[DispatchMessageState] 
@@ -47,7 +45,6 @@ namespace RENRITIA.Library.DataAccess.Adapter
         /// </summary>
         public static bool StateExists(string itemKey, string value)
         {
-            var connectionString = ConfigurationManager.ConnectionStrings["AiDb"].ConnectionString;
             using (var connection = SqlCommandFactory.GetDatabase("AiDb"))
             {
                 var sql = DbHelper.ParseParameters(@"SELECT [Id]

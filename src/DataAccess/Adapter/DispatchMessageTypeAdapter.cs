@@ -1,7 +1,6 @@
 using RENRITIA.Library.Domain;
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Linq;
 
 namespace RENRITIA.Library.DataAccess.Adapter
@@ -268,7 +267,6 @@ namespace RENRITIA.Library.DataAccess.Adapter
         public static long SaveNewScriptVersion(DispatchMessageScript s)
         {
             // If no script exists for this version or its text differs, save a new record and return the new Id. Otherwise, return the existing Id
-            var connectionString = ConfigurationManager.ConnectionStrings["AiDb"].ConnectionString;
             using (var connection = SqlCommandFactory.GetDatabase("AiDb"))
             {
                 var sql = DbHelper.ParseParameters(@"SELECT [Id]
@@ -442,21 +440,21 @@ namespace RENRITIA.Library.DataAccess.Adapter
         }
 
         /// <summary>
-        /// Despite the parameter name, scriptId is a message type Id. All of that type's scripts
-        /// are deleted first and then the type row, in one transaction, so the scripts go before
+        /// All of the message type's scripts are deleted first and then the type row, in one
+        /// transaction, so the scripts go before
         /// the type that owns them and no script is left without its type.
         /// </summary>
-        public static void Delete(long scriptId)
+        public static void Delete(long messageTypeId)
         {
             using (var connection = SqlCommandFactory.GetDatabase("AiDb"))
             {
                 var trans = connection.BeginTransaction();
                 var sql = DbHelper.ParseParameters(@"DELETE FROM [#_Schema_User_#].[DispatchMessageScript] WHERE [DispatchMessageTypeId] = @@dispatchMessageTypeId", connection);
                 var prams = new List<System.Data.Common.DbParameter>();
-                prams.Add(DbHelper.GetParameter(connection,"dispatchMessageTypeId", scriptId));
+                prams.Add(DbHelper.GetParameter(connection,"dispatchMessageTypeId", messageTypeId));
                 SqlCommandFactory.ExecuteCommand(connection, trans, sql, prams.ToArray());
                 prams.Clear();
-                prams.Add(DbHelper.GetParameter(connection,"Id", scriptId));
+                prams.Add(DbHelper.GetParameter(connection,"Id", messageTypeId));
                 sql = DbHelper.ParseParameters(@"DELETE FROM [#_Schema_User_#].[DispatchMessageType] WHERE [Id] = @@Id", connection);
                 SqlCommandFactory.ExecuteCommand(connection, trans, sql, prams.ToArray());
                 trans.Commit();
