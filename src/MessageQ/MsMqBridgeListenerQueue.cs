@@ -42,17 +42,17 @@ namespace RENRITIA.Library.MessageQ
 
         public MessageQueue GetPublic(string queueName)
         {
-            MessageQueue qlist = null;
+            MessageQueue found = null;
             MessageQueue[] queues = MessageQueue.GetPublicQueuesByMachine("localhost");
             foreach (MessageQueue q in queues)
             {
                 if (("\\" + q.QueueName).EndsWith("\\" + queueName, StringComparison.OrdinalIgnoreCase))
                 {
-                    qlist = q;
+                    found = q;
                     break;
                 }
             }
-            return qlist;
+            return found;
         }
 
  
@@ -64,17 +64,17 @@ namespace RENRITIA.Library.MessageQ
 
         public static MessageQueue Get(string queueName)
         {
-            MessageQueue qlist = null;
+            MessageQueue found = null;
             MessageQueue[] queues = MessageQueue.GetPrivateQueuesByMachine("localhost");
             foreach (MessageQueue q in queues)
             {
                 if (("\\" + q.QueueName).EndsWith("\\" + queueName, StringComparison.OrdinalIgnoreCase))
                 {
-                    qlist = q;
+                    found = q;
                     break;
                 }
             }
-            return qlist;
+            return found;
         }
 
 

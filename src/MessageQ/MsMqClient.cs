@@ -31,53 +31,53 @@ namespace RENRITIA.Library.MessageQ
             try
             {
                 MessageQueue msg_queue = new MessageQueue(q.QueuePath);
-                Message mmqmsg = new Message();
+                Message msmqMessage = new Message();
 
                 if (q.Formatter == QueueFormatterType.Xml)
                 {
 
-                    mmqmsg.Formatter = new XmlMessageFormatter(new Type[] { typeof(string), typeof(DispatchMessage) });
+                    msmqMessage.Formatter = new XmlMessageFormatter(new Type[] { typeof(string), typeof(DispatchMessage) });
                 }
                 else if (q.Formatter == QueueFormatterType.Binary)
                 {
-                    mmqmsg.Formatter = new BinaryMessageFormatter();
+                    msmqMessage.Formatter = new BinaryMessageFormatter();
                 }
                 else if (q.Formatter == QueueFormatterType.Json)
                 {
-                    mmqmsg.Formatter = new JsonMessageFormatter(q.EncodingType);
+                    msmqMessage.Formatter = new JsonMessageFormatter(q.EncodingType);
 
                 }
                 else if (q.Formatter == QueueFormatterType.String)
                 {
-                    mmqmsg.Formatter = new TextMessageFormatter(q.EncodingType);
+                    msmqMessage.Formatter = new TextMessageFormatter(q.EncodingType);
 
                 }
                 else if (q.Formatter == QueueFormatterType.ActiveX)
                 {
-                    mmqmsg.Formatter = new ActiveXMessageFormatter();
+                    msmqMessage.Formatter = new ActiveXMessageFormatter();
                 }                   
 
 
-                mmqmsg.UseDeadLetterQueue = true;
-                mmqmsg.Label = label;
-                mmqmsg.Body = content;
+                msmqMessage.UseDeadLetterQueue = true;
+                msmqMessage.Label = label;
+                msmqMessage.Body = content;
 
                 if (p.Recoverable.HasValue)
-                    mmqmsg.Recoverable = p.Recoverable.Value;
+                    msmqMessage.Recoverable = p.Recoverable.Value;
                 else
-                    mmqmsg.Recoverable = true;
+                    msmqMessage.Recoverable = true;
 
                 if (p.TimeToBeReceived.HasValue)
                 {
-                    mmqmsg.TimeToBeReceived = new TimeSpan(0, 0, 0, p.TimeToBeReceived.Value);
+                    msmqMessage.TimeToBeReceived = new TimeSpan(0, 0, 0, p.TimeToBeReceived.Value);
                 }
                 if (p.TimeToReachQueue.HasValue)
                 {
-                    mmqmsg.TimeToReachQueue = new TimeSpan(0, 0, 0, p.TimeToReachQueue.Value);
+                    msmqMessage.TimeToReachQueue = new TimeSpan(0, 0, 0, p.TimeToReachQueue.Value);
                 }
                 if (p.Priority.HasValue)
                 {
-                    mmqmsg.Priority = p.Priority.Value;
+                    msmqMessage.Priority = p.Priority.Value;
                 }
                 
                 if (q.IsTransactional)
@@ -85,13 +85,13 @@ namespace RENRITIA.Library.MessageQ
                     using (MessageQueueTransaction qt = new MessageQueueTransaction())
                     {
                         qt.Begin();
-                        msg_queue.Send(mmqmsg, qt);
+                        msg_queue.Send(msmqMessage, qt);
                         qt.Commit();
                     }
                 }
                 else
                 {
-                    msg_queue.Send(mmqmsg);
+                    msg_queue.Send(msmqMessage);
                 }
 
                 ConfigLogger.Instance.LogDebug(LogCategory, string.Format("Sent: {0} {1} {2}", q.QueueName, label, q.IsTransactional ? "Transactional" : "Non-Transactional"));

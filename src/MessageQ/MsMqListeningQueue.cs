@@ -249,9 +249,9 @@ namespace RENRITIA.Library.MessageQ
                     {
                         ReceiveMessage(this, m);
                     }
-                    catch (Exception rElseE)
+                    catch (Exception handlerError)
                     {
-                        ConfigLogger.Instance.LogCritical(LogCategory, rElseE);
+                        ConfigLogger.Instance.LogCritical(LogCategory, handlerError);
                     }
                 }
                 ProcessQueue.BeginReceive();

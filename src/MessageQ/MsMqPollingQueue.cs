@@ -26,17 +26,17 @@ namespace RENRITIA.Library.MessageQ
 
         public MessageQueue GetPublic(string queueName)
         {
-            MessageQueue qlist = null;
+            MessageQueue found = null;
             MessageQueue[] queues = MessageQueue.GetPublicQueuesByMachine("localhost");
             foreach (MessageQueue q in queues)
             {
                 if (("\\" + q.QueueName).EndsWith("\\" + queueName, StringComparison.OrdinalIgnoreCase))
                 {
-                    qlist = q;
+                    found = q;
                     break;
                 }
             }
-            return qlist;
+            return found;
         }
 
         private MessageQueue GetCustom(string queueName)
@@ -46,17 +46,17 @@ namespace RENRITIA.Library.MessageQ
         }
         public static MessageQueue Get(string queueName)
         {
-            MessageQueue qlist = null;
+            MessageQueue found = null;
             MessageQueue[] queues = MessageQueue.GetPrivateQueuesByMachine("localhost");
             foreach (MessageQueue q in queues)
             {
                 if (("\\" + q.QueueName).EndsWith("\\" + queueName,StringComparison.OrdinalIgnoreCase))
                 {
-                    qlist = q;
+                    found = q;
                     break;
                 }
             }
-            return qlist;
+            return found;
         }
 
 
@@ -147,9 +147,9 @@ namespace RENRITIA.Library.MessageQ
                             {
                                 ReceiveMessage(this, msg);
                             }
-                            catch (Exception rElseE)
+                            catch (Exception handlerError)
                             {
-                                ConfigLogger.Instance.LogCritical(LogCategory, rElseE);
+                                ConfigLogger.Instance.LogCritical(LogCategory, handlerError);
                             }
                             _ProcessQueue.ReceiveById(msg.Id);
                         }
