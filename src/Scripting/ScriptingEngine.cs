@@ -434,9 +434,7 @@ namespace RENRITIA.Library.Scripting
 
             parameters.GenerateInMemory = true;
 
-            var results = new CompilerResults(new TempFileCollection(AppDomain.CurrentDomain.BaseDirectory, false));
-
-            results = provider.CompileAssemblyFromSource(parameters, statement);
+            var results = provider.CompileAssemblyFromSource(parameters, statement);
 
             if (results.Errors.Count > 0)
             {
@@ -539,10 +537,7 @@ namespace RENRITIA.Library.Scripting
 
             parameters.GenerateInMemory = true;
 
-            var results = new CompilerResults(new TempFileCollection(AppDomain.CurrentDomain.BaseDirectory,
-                                                                        false));
-
-            results = provider.CompileAssemblyFromSource(parameters, statement);
+            var results = provider.CompileAssemblyFromSource(parameters, statement);
 
             if (results.Errors.HasErrors)
             {
