@@ -441,8 +441,8 @@ namespace RENRITIA.Library.DataAccess.Adapter
 
         /// <summary>
         /// All of the message type's scripts are deleted first and then the type row, in one
-        /// transaction, so the scripts go before
-        /// the type that owns them and no script is left without its type.
+        /// transaction, so the scripts go before the type that owns them and no script is left
+        /// without its type.
         /// </summary>
         public static void Delete(long messageTypeId)
         {
